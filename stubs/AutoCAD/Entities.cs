@@ -134,12 +134,20 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 {
                     var xf = BlockTransform;
                     foreach (ObjectId id in def)
-                        if (!(id.Obj is AttributeDefinition) && ((Entity)id.Obj).Bounds is Extents3d b) { b.TransformBy(xf); ext.AddExtents(b); any = true; }
+                        if (!(id.Obj is AttributeDefinition) && Carried((Entity)id.Obj, xf) is Extents3d b) { ext.AddExtents(b); any = true; }
                 }
                 foreach (ObjectId id in AttributeCollection)
                     if (!id.IsErased && ((Entity)id.Obj).Bounds is Extents3d b) { ext.AddExtents(b); any = true; }
                 return any ? ext : (Extents3d?)null;
             }
+        }
+
+        // The child's geometry itself is carried where it can be, so a rotated arc stays tight;
+        // one that cannot take the transform (an arc under non-uniform scale) carries its box.
+        private static Extents3d? Carried(Entity e, Matrix3d xf)
+        {
+            try { return e.GetTransformedCopy(xf).Bounds; }
+            catch (AcEx) { if (!(e.Bounds is Extents3d b)) return null; b.TransformBy(xf); return b; }
         }
 
         public override object Clone()
