@@ -328,10 +328,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             bulges.Insert(index, bulge);
         }
 
-        public Point2d GetPoint2dAt(int index) => verts[index];
         public Point3d GetPoint3dAt(int index) => new Point3d(verts[index].X, verts[index].Y, Elevation);
         public double GetBulgeAt(int index) => bulges[index];
-        public void SetBulgeAt(int index, double bulge) => bulges[index] = bulge;
 
         private List<Point3d> Points3d() => verts.Select(v => new Point3d(v.X, v.Y, Elevation)).ToList();
 

@@ -22,13 +22,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool Visible { get; set; } = true;
         public string Layer { get => layer; set => layer = value; }
 
-        /// <summary>256 = by layer, 0 = by block, 1..255 an ACI colour.</summary>
-        public int ColorIndex
-        {
-            get => Color.ColorIndex;
-            set => Color = Color.FromColorIndex(value == 256 ? ColorMethod.ByLayer : value == 0 ? ColorMethod.ByBlock : ColorMethod.ByAci, (short)value);
-        }
-
         /// <summary>The record of the entity's layer in its database (null outside a database).</summary>
         public ObjectId LayerId
         {
@@ -229,17 +222,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Tag { get; set; } = "";
         public bool IsMTextAttribute { get; set; }
         public MText MTextAttribute { get; set; }
-
-        /// <summary>Takes tag, text, height and placement from the definition, carried into the reference by the block transform.</summary>
-        public void SetAttributeFromBlock(AttributeDefinition attributeDefinition, Matrix3d blockTransform)
-        {
-            Tag = attributeDefinition.Tag;
-            TextString = attributeDefinition.TextString;
-            Position = attributeDefinition.Position;
-            Height = attributeDefinition.Height;
-            Rotation = attributeDefinition.Rotation;
-            TransformBy(blockTransform);
-        }
 
         internal override string DxfName => "ATTRIB";
     }

@@ -149,18 +149,6 @@ namespace Autodesk.AutoCAD.Geometry
             return Displacement(center.GetAsVector()) * new Matrix3d(r) * Displacement(-center.GetAsVector());
         }
 
-        public static Matrix3d Scaling(double factor, Point3d center)
-        {
-            double f = factor, g = 1 - factor;
-            return new Matrix3d(new double[]
-            {
-                f, 0, 0, g * center.X,
-                0, f, 0, g * center.Y,
-                0, 0, f, g * center.Z,
-                0, 0, 0, 1
-            });
-        }
-
         public static Matrix3d operator *(Matrix3d a, Matrix3d b)
         {
             var r = new double[16];
