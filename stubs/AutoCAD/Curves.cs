@@ -417,33 +417,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string DxfName => "POLYLINE";
     }
 
-    /// <summary>A half-infinite line: no length, no bounds, kept only to be recognised and moved.</summary>
+    /// <summary>A half-infinite line: no length and no bounds; the plug-in only recognises it, to leave it out.</summary>
     public class Ray : Curve
     {
-        public Point3d BasePoint { get; set; }
-        public Vector3d UnitDir { get; set; }
-
-        public override void TransformBy(Matrix3d transform)
-        {
-            BasePoint = BasePoint.TransformBy(transform);
-            UnitDir = UnitDir.TransformBy(transform).GetNormal();
-        }
-
         internal override string DxfName => "RAY";
     }
 
-    /// <summary>An infinite construction line: no length, no bounds, kept only to be recognised and moved.</summary>
+    /// <summary>An infinite construction line, likewise only recognised.</summary>
     public class Xline : Curve
     {
-        public Point3d BasePoint { get; set; }
-        public Vector3d UnitDir { get; set; }
-
-        public override void TransformBy(Matrix3d transform)
-        {
-            BasePoint = BasePoint.TransformBy(transform);
-            UnitDir = UnitDir.TransformBy(transform).GetNormal();
-        }
-
         internal override string DxfName => "XLINE";
     }
 
