@@ -171,7 +171,8 @@ namespace MIVELIA.TraceBoundary.Acad
             // マトリクスに非一様スケールや剪断が含まれる場合は、ラスタライズする前に
             // 曲線そのものを変換する（円弧・スプラインをポリゴンで近似した後に変換すると
             // 概念線が実際に出力される形状とずれる）。
-            if (transformed && !xf.IsUniscaledOrtho())
+            // Rays and Xlines go on to AddCurve, which leaves them out like any other infinite line.
+            if (transformed && !xf.IsUniscaledOrtho() && !(cv is Ray || cv is Xline))
             {
                 Curve copy = null;
                 try
@@ -180,6 +181,8 @@ namespace MIVELIA.TraceBoundary.Acad
                 }
                 catch (Autodesk.AutoCAD.Runtime.Exception)
                 {
+                    // A curve that cannot take this transform is counted as skipped.
+                    Skipped++;
                 }
                 if (copy != null)
                 {
