@@ -1,22 +1,10 @@
-using System.Collections;
-using System.Windows.Forms;
-using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.GraphicsInterface;
-using Autodesk.AutoCAD.Runtime;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using GARVORIA.Core;
-using Acap = Autodesk.AutoCAD.ApplicationServices.Application;
-using Acgi = Autodesk.AutoCAD.GraphicsInterface;
 using Adms = Autodesk.AutoCAD.DatabaseServices;
-using Surf = Autodesk.AutoCAD.DatabaseServices.Surface;
-using Arx = Autodesk.AutoCAD.Runtime.Exception;
-
 
 namespace GARVORIA.Acad
 {

@@ -1,24 +1,5 @@
-using System.Windows.Forms;
-using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.Colors;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.GraphicsInterface;
-using Autodesk.AutoCAD.Runtime;
 using System;
 using System.Globalization;
-using System.Linq;
-using System.Windows;
-using System.Windows.Media;
-using Drw = System.Drawing;
-using MediaBrushes = System.Windows.Media.Brushes;
-using Acap = Autodesk.AutoCAD.ApplicationServices.Application;
-using Acgi = Autodesk.AutoCAD.GraphicsInterface;
-using Adms = Autodesk.AutoCAD.DatabaseServices;
-using Surf = Autodesk.AutoCAD.DatabaseServices.Surface;
-using Arx = Autodesk.AutoCAD.Runtime.Exception;
-using Core = global::GARVORIA.Core;
 
 namespace GARVORIA.Acad
 {

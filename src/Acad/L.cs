@@ -1,13 +1,3 @@
-using AcAp = Autodesk.AutoCAD.ApplicationServices.Application;
-using Acgi = Autodesk.AutoCAD.GraphicsInterface;
-using Adms = Autodesk.AutoCAD.DatabaseServices;
-using Drw = System.Drawing;
-using MediaBrushes = System.Windows.Media.Brushes;
-using Surf = Autodesk.AutoCAD.DatabaseServices.Surface;
-using Arx = Autodesk.AutoCAD.Runtime.Exception;
-using System;
-using System.Globalization;
-
 namespace GARVORIA.Acad
 {
     /// <summary>UI language: the saved setting, else the current culture.</summary>

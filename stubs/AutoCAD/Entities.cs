@@ -304,8 +304,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class MLeader : Entity { internal override string DxfName => "MULTILEADER"; }
 
-    public class Surface : Entity { }
-
     /// <summary>A table is a block reference to its own anonymous block.</summary>
     public class Table : BlockReference
     {
