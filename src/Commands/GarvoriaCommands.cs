@@ -377,12 +377,12 @@ namespace GARVORIA.Commands
                     jig.ResetDrag();
                     jig.Plan = new GridPlan(1, 1, jig.U, jig.V);
                     var kws = "Size Fit Spacing Assoc Number Clip" + (mosaic ? " Image" : "");
-                    var viaOn = mosaic ? "" : Assoc ? L.T(" [liên kết]", " [assoc]") : L.T(" [rời]", " [separate]");
+                    var assocOn = mosaic ? "" : Assoc ? L.T(" [liên kết]", " [assoc]") : L.T(" [rời]", " [separate]");
                     var numOn = numberSeed != null ? L.T(" [đánh số " + numberSeed + "]", " [numbering " + numberSeed + "]") : "";
-                    var clppOn = clip != null ? L.T(" [cắt theo vùng]", " [clipped]") : "";
+                    var clipOn = clip != null ? L.T(" [cắt theo vùng]", " [clipped]") : "";
                     jig.Options = JigOpt(L.T(
-                        "\nKéo để chọn số lượng" + viaOn + numOn + clppOn + " hoặc ",
-                        "\nDrag to set the count" + viaOn + numOn + clppOn + " or "), kws, baseUcs);
+                        "\nKéo để chọn số lượng" + assocOn + numOn + clipOn + " hoặc ",
+                        "\nDrag to set the count" + assocOn + numOn + clipOn + " or "), kws, baseUcs);
                     var res = ed.Drag(jig);
                     // Pressing Enter after dragging accepts the last dragged plan, the same as a
                     // click.
@@ -795,18 +795,18 @@ namespace GARVORIA.Commands
                 ko.Keywords.Add("Yes");
                 ko.Keywords.Add("No");
                 ko.Keywords.Default = S.Get("PolarRotate", true) ? "Yes" : "No";
-                var ko2 = ed.GetKeywords(ko);
-                if (ko2.Status != PromptStatus.OK) return;
-                S.Set("PolarRotate", ko2.StringResult == "Yes");
-                // pc.Value is in UCS. local is the same center in world coordinates.
-                var local = pc.Value.TransformBy(ucs);
+                var kr = ed.GetKeywords(ko);
+                if (kr.Status != PromptStatus.OK) return;
+                S.Set("PolarRotate", kr.StringResult == "Yes");
+                // pc.Value is in UCS. centerWcs is the same center in world coordinates.
+                var centerWcs = pc.Value.TransformBy(ucs);
                 // The source point for rotation is the group center, or the polar center itself
                 // when the sources have no extents.
                 var baseUcs = (srcBox.IsEmpty ? AcadUtil.ToV2(pc.Value) : srcBox.Center);
                 var sw = Stopwatch.StartNew();
-                var res = ArrayBuilder.Polar(db, ids, ucs, local,
+                var res = ArrayBuilder.Polar(db, ids, ucs, centerWcs,
                     AcadUtil.ToP3(baseUcs, 0).TransformBy(ucs),
-                    n.Value, a.Value, ko2.StringResult == "Yes");
+                    n.Value, a.Value, kr.StringResult == "Yes");
                 ed.WriteMessage(L.T("\nGARVORIA tròn: ", "\nGARVORIA polar: ") + res.Items +
                                 L.T(" phần tử – ", " items – ") + sw.ElapsedMilliseconds + " ms.");
                 Select(res);
@@ -871,13 +871,13 @@ namespace GARVORIA.Commands
                     S.Set("PathSpacing", spacing);
                 }
 
-                var ar = new PromptKeywordOptions(L.T("\nXoay theo hướng đường? ", "\nAlign items to the path? "));
-                ar.Keywords.Add("Yes");
-                ar.Keywords.Add("No");
-                ar.Keywords.Default = S.Get("PathAlign", true) ? "Yes" : "No";
-                var ar2 = ed.GetKeywords(ar);
-                if (ar2.Status != PromptStatus.OK) return;
-                S.Set("PathAlign", ar2.StringResult == "Yes");
+                var ao = new PromptKeywordOptions(L.T("\nXoay theo hướng đường? ", "\nAlign items to the path? "));
+                ao.Keywords.Add("Yes");
+                ao.Keywords.Add("No");
+                ao.Keywords.Default = S.Get("PathAlign", true) ? "Yes" : "No";
+                var ar = ed.GetKeywords(ao);
+                if (ar.Status != PromptStatus.OK) return;
+                S.Set("PathAlign", ar.StringResult == "Yes");
                 var sw = Stopwatch.StartNew();
                 BuildResult res;
                 using (var tr = db.TransactionManager.StartOpenCloseTransaction())
@@ -885,7 +885,7 @@ namespace GARVORIA.Commands
                     // The path stays open in this transaction for the whole build.
                     var path = (Curve)tr.GetObject(pe.ObjectId, OpenMode.ForRead);
                     res = ArrayBuilder.Path(db, ids, ucs, basePt.TransformBy(ucs), path,
-                        count, spacing, ar2.StringResult == "Yes");
+                        count, spacing, ar.StringResult == "Yes");
                     tr.Commit();
                 }
 

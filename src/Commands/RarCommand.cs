@@ -253,14 +253,14 @@ namespace GARVORIA.Commands
                 double vmax = variants.Max(v => v.Radius);
                 // A Scale of 0 or less falls back to 0.1. Min/Max keep the range ordered, so Scale
                 // 1.5 gives 1..1.5 and Scale 0.8 gives 0.8..1.
-                double sraw = ScaleMin <= 0 ? 0.1 : ScaleMin, smin = Math.Min(sraw, 1), smax2 = Math.Max(sraw, 1);
+                double sraw = ScaleMin <= 0 ? 0.1 : ScaleMin, smin = Math.Min(sraw, 1), smax = Math.Max(sraw, 1);
                 // Radius is half the extents diagonal, so two touching copies need 2 × radius. The
-                // 2.2 factor leaves a 10% gap. For example, vmax 5 and smax2 1 give an auto
+                // 2.2 factor leaves a 10% gap. For example, vmax 5 and smax 1 give an auto
                 // spacing of 11.
-                double spacing = Spacing > 0 ? Spacing : 2.2 * vmax * smax2;
+                double spacing = Spacing > 0 ? Spacing : 2.2 * vmax * smax;
                 // Clearance uses the largest variant at its largest scale, so any copy at any
                 // rotation stays inside. With Inside off, centers only need to lie in the region.
-                double clearance = Inside ? vmax * smax2 : 0;
+                double clearance = Inside ? vmax * smax : 0;
                 var bb = reg.Bounds;
                 // This is a rough count of candidate points, checked before any sampling. Area
                 // 1,000,000 with spacing 2 gives about 357,142 and is refused.
@@ -287,9 +287,9 @@ namespace GARVORIA.Commands
                     foreach (var p in pts)
                     {
                         var v = variants[pick.Next()];
-                        // Scale is uniform in smin..smax2 and rotation is uniform in 0..AngleMax.
+                        // Scale is uniform in smin..smax and rotation is uniform in 0..AngleMax.
                         // Both come from the picker's stream, in the order variant, scale, angle.
-                        double sc = smin + (smax2 - smin) * pick.NextDouble();
+                        double sc = smin + (smax - smin) * pick.NextDouble();
                         double an = ar * pick.NextDouble();
                         var br = new BlockReference(new Point3d(p.X, p.Y, 0), v.BlockId)
                         {

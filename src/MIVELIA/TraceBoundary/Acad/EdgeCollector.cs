@@ -283,25 +283,25 @@ namespace MIVELIA.TraceBoundary.Acad
                 var m = parent * br.BlockTransform * sf.OriginalInverseBlockTransform
                       * sf.ClipSpaceToWorldCoordinateSystemTransform;
                 // 境界点は 2 点なら対角 2 点から作る長方形、それ以外は境界頂点の多角形。
-                var wcs = new List<Point2d>();
+                var corners = new List<Point2d>();
                 // The two diagonal points (x0,y0) and (x1,y1) become corners in the order (x0,y0),
                 // (x1,y0), (x1,y1), (x0,y1).
                 if (pts.Count == 2)
                 {
-                    wcs.Add(pts[0]);
-                    wcs.Add(new Point2d(pts[1].X, pts[0].Y));
-                    wcs.Add(pts[1]);
-                    wcs.Add(new Point2d(pts[0].X, pts[1].Y));
+                    corners.Add(pts[0]);
+                    corners.Add(new Point2d(pts[1].X, pts[0].Y));
+                    corners.Add(pts[1]);
+                    corners.Add(new Point2d(pts[0].X, pts[1].Y));
                 }
                 else
                 {
                     foreach (Point2d p in pts)
                     {
-                        wcs.Add(p);
+                        corners.Add(p);
                     }
                 }
                 var poly = new List<Vec2>();
-                foreach (var p in wcs)
+                foreach (var p in corners)
                 {
                     var w = new Point3d(p.X, p.Y, def.Elevation).TransformBy(m);
                     poly.Add(new Vec2(w.X, w.Y));
