@@ -63,7 +63,7 @@ namespace GARVORIA.Acad
             {
                 // On false, ext is left as a default Extents3d, and exceptions also count as
                 // false.
-                var b = ((Autodesk.AutoCAD.GraphicsInterface.Drawable)e).Bounds;
+                var b = e.Bounds;
                 if (!b.HasValue) return false;
                 ext = b.Value;
                 return true;

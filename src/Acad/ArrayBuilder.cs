@@ -240,7 +240,7 @@ namespace GARVORIA.Acad
             var dists = new List<double>();
             if (count >= 1)
             {
-                int n = (int)Math.Min(100000, count);
+                int n = Math.Min(100000, count);
                 // Example: with length 100 and 4 copies, a closed path gives 0, 25, 50, 75 and an
                 // open path gives 0, 33.3, 66.7, 100.
                 if (path.Closed) { for (int k = 0; k < n; k++) dists.Add(len * k / n); }     // last copy stops one step before start

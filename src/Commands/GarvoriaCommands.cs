@@ -567,10 +567,9 @@ namespace GARVORIA.Commands
                 if (ir.Status != PromptStatus.OK) return false;
                 S.Set("NumStep", ir.Value);
 
-                var stamped = Numbering.IsTemplate(s) ? s : s;
                 // Only labels in the source whose content equals the seed are numbered. A count of
                 // zero only warns, and numbering stays enabled.
-                int targets = ArrayBuilder.CountLabelTargets(db, ids, stamped);
+                int targets = ArrayBuilder.CountLabelTargets(db, ids, s);
                 if (targets == 0)
                     ed.WriteMessage(L.T("\nCảnh báo: không có Text/MText/Attribute nào trong nhóm nguồn có nội dung đúng \"" + s + "\".",
                         "\nWarning: no Text/MText/Attribute in the source equals \"" + s + "\"."));

@@ -122,7 +122,7 @@ namespace GARVORIA.Commands
 
             private void ShowSettings() => ed.WriteMessage(
                 L.T("\nRAR: khoảng cách=", "\nRAR: spacing=") + (Spacing > 0 ? Spacing.ToString("0.###") : L.T("tự động", "auto")) +
-                L.T("  tỉ lệ=", "  scale=") + ScaleMin.ToString("0.##") + ".." + "1" + L.T("  góc=0..", "  angle=0..") + AngleMax.ToString("0.#") + "°" +
+                L.T("  tỉ lệ=", "  scale=") + ScaleMin.ToString("0.##") + "..1" + L.T("  góc=0..", "  angle=0..") + AngleMax.ToString("0.#") + "°" +
                 L.T("  mật độ=", "  density=") + Density.ToString("0.##") + L.T("  nằm trọn trong vùng=", "  keep inside=") + (Inside ? L.T("Có", "Yes") : L.T("Không", "No")) + L.T("  loại=", "  variants=") + variants.Count);
 
             private void AskDouble(string key, string msg, double def, bool allowZero)

@@ -34,7 +34,7 @@ namespace MIVELIA.TraceBoundary.Acad
             this.opt = opt ?? new CollectOptions();
         }
 
-        public void AddRange(System.Collections.Generic.IEnumerable<ObjectId> ids)
+        public void AddRange(IEnumerable<ObjectId> ids)
         {
             foreach (var id in ids)
             {
