@@ -86,7 +86,7 @@ namespace Garvoria.Tests
             .Select(b => string.Format(CultureInfo.InvariantCulture, "{0:0.###},{1:0.###}@{2:0.###}x{3:0.###}", b.Position.X, b.Position.Y, b.Rotation, b.ScaleFactors.X)).OrderBy(s => s, StringComparer.Ordinal));
     }
 
-    /// <summary>The RAR jobs of issue 5, typed as a user would.</summary>
+    /// <summary>The RAR jobs, typed as a user would.</summary>
     public class RarTests
     {
         const string Sample = "W 198,-2 206,4";   // selects the sample drawn at (200, 0)

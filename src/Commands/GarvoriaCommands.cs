@@ -447,7 +447,7 @@ namespace GARVORIA.Commands
                                 DefaultValue = S.Get("FitCount", 5),
                                 UseDefaultValue = true,
                                 LowerLimit = 2,
-                                UpperLimit = 10000
+                                UpperLimit = SizeParser.MaxPerAxis
                             };
                             var cn = ed.GetInteger(cno);
                             if (cn.Status != PromptStatus.OK) return false;

@@ -15,7 +15,7 @@ internal sealed class ArrayJig : DrawJig, IDisposable
     private readonly V2 basePt; private readonly Box2 srcBox;    // all UCS coords
     public ArrayMode Mode;
     public JigStage Stage;
-    public V2 U, V;                                              // spacing vectors (stage 1)
+    public V2 U, V;                                              // spacing vectors (Spacing stage)
     public GridPlan Plan;                                        // final / count plan
     public JigPromptPointOptions Options;
     public Func<GridPlan, int, int, EntityColor?> CellColor;     // null = source color
